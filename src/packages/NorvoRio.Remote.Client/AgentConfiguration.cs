@@ -1,0 +1,8 @@
+namespace NorvoRio.Remote.Client;
+
+public enum AgentStatus
+{
+    Connecting,
+    Online,
+    Offline
+}
