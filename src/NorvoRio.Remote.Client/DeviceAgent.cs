@@ -281,8 +281,8 @@ public sealed partial class DeviceAgent : IAsyncDisposable
             ActiveTransport = transport;
 
             using var clipboard = new ClipboardSync(session.Mux, isViewer: false,
-                isGranted: () => session.Granted.Contains("clipboard"), session.ClipboardMode,
-                onReceiveDenied: m => Notice?.Invoke(m));
+                allowed: () => session.Granted.Contains("clipboard"), session.ClipboardMode,
+                notice: m => Notice?.Invoke(m));
             using var files = new FileTransfers(session.Mux, false,
                 () => session.Granted.Contains("files"),
                 t =>

@@ -1,5 +1,3 @@
-using NorvoRio.Remote.Desktop.Capture;
-
 namespace NorvoRio.Remote.Client;
 
 /// <summary>

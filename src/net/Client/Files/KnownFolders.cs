@@ -15,7 +15,7 @@ internal static class KnownFolders
 
     public static string Downloads()
     {
-        if (SHGetKnownFolderPath(DownloadsId, 0, 0, out var ptr) == 0)
+        if (OperatingSystem.IsWindows() && SHGetKnownFolderPath(DownloadsId, 0, 0, out var ptr) == 0)
         {
             var p = Marshal.PtrToStringUni(ptr)!;
             Marshal.FreeCoTaskMem(ptr);
