@@ -254,6 +254,7 @@ public sealed partial class DeviceAgent : IAsyncDisposable
 
             using (var giveUp = new CancellationTokenSource(TimeSpan.FromSeconds(120)))
             {
+                acceptCts.CancelAfter(TimeSpan.FromSeconds(120)); // rrugët që s'lidhen mbarojnë me afatin
                 while (attempts.Count > 0 && session == null && !giveUp.IsCancellationRequested)
                 {
                     var done = await Task.WhenAny(attempts);

@@ -2,8 +2,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using NorvoRio.Remote.Client;
 using NorvoRio.Remote.Core.Transport;
+using Server;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -11,14 +13,58 @@ namespace NorvoRio.Remote.Tests;
 
 static class Support
 {
-    // HOME (Shkarkimet, çelësat e ProtectedData) dhe clipboard-i i zëvendësuar në një dosje të përkohshme
+    static readonly StringWriter Printed = new();
+    static readonly TextWriter Console_ = TextWriter.Synchronized(Printed);
+    static Task<string>? _server;
+
+    // HOME (Shkarkimet, çelësat e ProtectedData) dhe clipboard-i i zëvendësuar në një dosje të përkohshme;
+    // konsola kapet që të lexohen kodet që shtyp serveri zëvendësues
     [ModuleInitializer]
     internal static void Init()
     {
         var home = Temp();
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("CLIPBOARD_DIR", Path.Combine(home, "clipboard"));
+        Console.SetOut(Console_);
     }
+
+    public static Task<string> Server() => _server ??= StartServer();
+
+    public static async Task<string> StartServer(params string[] extra)
+    {
+        var app = StubServer.Create(["--urls", "http://127.0.0.1:0", "--relay-port", "0", .. extra]);
+        await app.StartAsync();
+        return app.Urls.First();
+    }
+
+    public static string Email() => Guid.NewGuid().ToString("N")[..10] + "@prova.al";
+
+    public static string CodeFor(string email)
+    {
+        lock (Console_)
+            return Regex.Matches(Printed.ToString(), $"Kodi i verifikimit për {Regex.Escape(email)}: (\\d{{6}})")[^1].Groups[1].Value;
+    }
+
+    /// <summary>Një teknik i regjistruar dhe i hyrë, me organizatën e vet.</summary>
+    public static async Task<TechnicianClient> Technician(string url, string? email = null, StorageScope? scope = null)
+    {
+        var t = new TechnicianClient(url, scope ?? Scope()) { RelayTls = false };
+        email ??= Email();
+        var start = await t.RegisterAsync(email, "Arta", "Firma " + email, "sekret123");
+        Assert.Equal("ok", (await t.RegisterVerifyAsync(start.SignupToken!, CodeFor(email))).Status);
+        return t;
+    }
+
+    public static async Task<DeviceAgent> Agent(string url, StorageScope? scope = null, bool support = true)
+    {
+        var agent = new DeviceAgent(new AgentOptions { ServerUrl = url, Storage = scope ?? Scope(), RelayTls = false, SupportEnabled = support });
+        await agent.StartAsync();
+        await Until(() => agent.Status == AgentStatus.Online);
+        return agent;
+    }
+
+    public static async Task<string> ActivationCode(TechnicianClient t)
+        => (await t.SendJsonAsync(HttpMethod.Post, "/api/org/codes", null))!.Value.GetProperty("code").GetString()!;
 
     public static string Temp() => Directory.CreateTempSubdirectory("norvorio-").FullName;
     public static StorageScope Scope() => new(Temp(), DataProtectionScope.CurrentUser);

@@ -56,7 +56,9 @@ public sealed class TechnicianClient : IAsyncDisposable
         var res = await _http.PostAsJsonAsync("/api/auth/login", new LoginRequest(email, password));
         if (res.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
             return new LoginResponse("error", null, null, null, null, "Shumë prova. Prit një minutë.", null);
-        return (await res.Content.ReadFromJsonAsync<LoginResponse>())!;
+        var loginRes = (await res.Content.ReadFromJsonAsync<LoginResponse>())!;
+        if (loginRes.Status == "ok") await AcceptTokens(loginRes);
+        return loginRes;
     }
 
     public async Task<LoginResponse> RegisterAsync(string email, string name, string organization, string password)
@@ -76,7 +78,9 @@ public sealed class TechnicianClient : IAsyncDisposable
             return new LoginResponse("error", null, null, null, null, "Shumë prova. Prit një minutë.", null);
         if (!res.IsSuccessStatusCode)
             return new LoginResponse("error", null, null, null, null, "Verifikimi dështoi.", null);
-        return (await res.Content.ReadFromJsonAsync<LoginResponse>())!;
+        var loginRes = (await res.Content.ReadFromJsonAsync<LoginResponse>())!;
+        if (loginRes.Status == "ok") await AcceptTokens(loginRes);
+        return loginRes;
     }
 
     /// <summary>A fresh code for the same pending address — no new account is created.</summary>
