@@ -146,7 +146,7 @@ public sealed class ClipboardSync : IDisposable
 
     private void Send(T type, ReadOnlySpan<byte> payload)
     {
-        try { _ = _mux.SendAsync(Channel.Clipboard, (byte)type, payload); } catch { }
+        try { _ = _mux.SendAsync(Channel.Clipboard, (byte)type, payload, SendPriority.Realtime); } catch { } // para copave të saj
     }
 
     public async ValueTask OnMessageAsync(byte type, ReadOnlyMemory<byte> data)
