@@ -35,7 +35,7 @@ agent.PromptUser = async (SessionTicket t, CancellationToken ct) =>
     var tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
     answer = tcs;
     Console.WriteLine($"{t.TechnicianName} kërkon të lidhet ({string.Join(", ", t.Permissions)}). Pranon? [po/jo]");
-    using var _ = ct.Register(() => tcs.TrySetCanceled());
+    using var _ = ct.Register(() => { tcs.TrySetCanceled(); Interlocked.CompareExchange(ref answer, null, tcs); });
     return (await tcs.Task).Trim().ToLowerInvariant() is "po" or "p" ? t.Permissions : null;
 };
 

@@ -40,9 +40,15 @@ public static class ProtectedData
             if (File.Exists(path)) return File.ReadAllBytes(path);
             Directory.CreateDirectory(folder);
             var key = RandomNumberGenerator.GetBytes(32);
-            File.WriteAllBytes(path, key);
-            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
-            return key;
+            try
+            {
+                // një proces tjetër mund ta krijojë njëkohësisht: çelësi i parë mbetet
+                using var f = new FileStream(path, FileMode.CreateNew, FileAccess.Write);
+                if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(f.SafeFileHandle, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+                f.Write(key);
+                return key;
+            }
+            catch (IOException) when (File.Exists(path)) { return File.ReadAllBytes(path); }
         }
     }
 }

@@ -33,19 +33,15 @@ public sealed class ClipboardThread : IDisposable
     void Run()
     {
         _last = Key(Safe(Read));
-        try
+        while (!_work.IsCompleted)
         {
-            while (!_work.IsCompleted)
-            {
-                if (_work.TryTake(out var write, 500)) { Safe(() => { write(); return null; }); continue; }
-                var now = Safe(Read);
-                var key = Key(now);
-                if (key == _last) continue;
-                _last = key;
-                if (now != null) _onChange(now);
-            }
+            if (_work.TryTake(out var write, 500)) { Safe(() => { write(); return null; }); continue; }
+            var now = Safe(Read);
+            var key = Key(now);
+            if (key == _last) continue;
+            _last = key;
+            if (now != null) _onChange(now);
         }
-        catch (ObjectDisposedException) { }
     }
 
     static ClipboardContent? Safe(Func<ClipboardContent?> read)
