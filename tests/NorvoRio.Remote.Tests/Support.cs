@@ -14,7 +14,7 @@ namespace NorvoRio.Remote.Tests;
 static class Support
 {
     static readonly StringWriter Printed = new();
-    static readonly TextWriter Console_ = TextWriter.Synchronized(Printed);
+    static readonly TextWriter Captured = TextWriter.Synchronized(Printed);
     static Task<string>? _server;
 
     // HOME (Shkarkimet, çelësat e ProtectedData) dhe clipboard-i i zëvendësuar në një dosje të përkohshme;
@@ -25,7 +25,7 @@ static class Support
         var home = Temp();
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("CLIPBOARD_DIR", Path.Combine(home, "clipboard"));
-        Console.SetOut(Console_);
+        Console.SetOut(Captured);
     }
 
     public static Task<string> Server() => _server ??= StartServer();
@@ -41,7 +41,7 @@ static class Support
 
     public static string CodeFor(string email)
     {
-        lock (Console_)
+        lock (Captured)
             return Regex.Matches(Printed.ToString(), $"Kodi i verifikimit për {Regex.Escape(email)}: (\\d{{6}})")[^1].Groups[1].Value;
     }
 
