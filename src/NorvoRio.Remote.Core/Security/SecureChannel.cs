@@ -10,7 +10,7 @@ namespace NorvoRio.Remote.Core.Security;
 /// <summary>TLS mbi çdo rrjedhë, me certifikata vetë-nënshkruara të fiksuara me hash-in e tyre.</summary>
 public static class SecureChannel
 {
-    public static byte[] Hash(X509Certificate2 cert) => SHA256.HashData(cert.RawData);
+    public static byte[] Hash(X509Certificate cert) => SHA256.HashData(cert.GetRawCertData());
 
     /// <summary>Certifikatë ECDSA P-256 vetë-nënshkruar, si PFX.</summary>
     public static byte[] CreateIdentityPfx(string subject)
@@ -49,7 +49,7 @@ public static class SecureChannel
                 TargetHost = "norvorio-device",
                 LocalCertificateSelectionCallback = (_, _, _, _, _) => identity,
                 RemoteCertificateValidationCallback = (_, cert, _, _) =>
-                    cert != null && CryptographicOperations.FixedTimeEquals(SHA256.HashData(cert.GetRawCertData()), pinnedHash),
+                    cert != null && CryptographicOperations.FixedTimeEquals(Hash(cert), pinnedHash),
             }, ct);
             return ssl;
         }

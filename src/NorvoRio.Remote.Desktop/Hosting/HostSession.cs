@@ -28,7 +28,7 @@ public sealed class HostSession : MuxSession
         try
         {
             var req = await SecureChannel.ReadJsonAsync<HandshakeRequest>(tls, ct);
-            var viewerHash = tls.RemoteCertificate is { } rc ? SessionTicket.B64(SHA256.HashData(rc.GetRawCertData())) : "";
+            var viewerHash = tls.RemoteCertificate is { } rc ? SessionTicket.B64(SecureChannel.Hash(rc)) : "";
             var (ticket, granted, error) = await CheckAsync(req, viewerHash, opt, ct);
             await SecureChannel.WriteJsonAsync(tls, new HandshakeReply(error, granted ?? [], "both", opt.CanSendCtrlAltDel), ct);
             if (error != null) throw new UnauthorizedAccessException(error);
