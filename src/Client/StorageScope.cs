@@ -8,8 +8,8 @@ namespace NorvoRio.Remote.Client;
 public sealed record StorageScope(string Folder, DataProtectionScope Protection)
 {
     // Isolated per account: another Windows user has a different %LOCALAPPDATA% even when its root *name* stays equal.
-    public static StorageScope User => new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), UserFolderName), DataProtectionScope.CurrentUser);
-    public static StorageScope Machine => new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "NorvoRio Remote"), DataProtectionScope.LocalMachine);
+    public static StorageScope User => new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), UserFolderName), DataProtectionScope.CurrentUser);
+    public static StorageScope Machine => new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.Create), "NorvoRio Remote"), DataProtectionScope.LocalMachine);
     /// <summary>Folder name used by <see cref="User"/>; defaults to "NorvoRio Remote".</summary>
     public static string UserFolderName { get; set; } = "NorvoRio Remote";
 }

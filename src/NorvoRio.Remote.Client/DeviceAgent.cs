@@ -98,7 +98,7 @@ public sealed partial class DeviceAgent : IAsyncDisposable
             .WithAutomaticReconnect(new ForeverRetry())
             .Build();
 
-        _hub.On<IncomingSession>("IncomingSession", inc => _ = HandleIncomingAsync(inc));
+        _hub.On<IncomingSession>("IncomingSession", inc => { _ = HandleIncomingAsync(inc); });
         _hub.On<string>("Revoked", async reason =>
         {
             Log?.Invoke($"{DateTime.Now:HH:mm:ss.fff} Revokim nga administratori: {reason}");

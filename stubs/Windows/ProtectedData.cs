@@ -33,7 +33,7 @@ public static class ProtectedData
     static byte[] Key(DataProtectionScope scope)
     {
         var folder = Path.Combine(Environment.GetFolderPath(scope == DataProtectionScope.CurrentUser
-            ? Environment.SpecialFolder.ApplicationData : Environment.SpecialFolder.CommonApplicationData), "NorvoRio DPAPI");
+            ? Environment.SpecialFolder.ApplicationData : Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.Create), "NorvoRio DPAPI");
         var path = Path.Combine(folder, scope + ".key");
         lock (Gate)
         {

@@ -38,8 +38,11 @@ public class AgentTests
         await agent.EnrollAsync(await Support.ActivationCode(tech));
         string? revoked = null;
         agent.Revoked += r => revoked = r;
+        var open = await tech.ConnectAsync(agent.DeviceId!, null, false, null, default);
         await tech.SendJsonAsync(HttpMethod.Post, $"/api/devices/{agent.DeviceId}/revoke", null);
-        await Support.Until(() => revoked != null);
+        await open.Connection.Completion.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.NotNull(revoked);
+        await Support.Until(() => agent.ActiveSession == null);
     }
 
     [Theory, InlineData(true), InlineData(false)]
@@ -56,6 +59,9 @@ public class AgentTests
 
         var open = await tech.ConnectAsync(agent.DeviceId!, code, forceRelay, null, default);
         Assert.Equal(forceRelay ? "relay" : "direct", open.Transport);
+        var busy = await Assert.ThrowsAsync<ViewerAuthException>(
+            () => tech.ConnectAsync(agent.DeviceId!, code, forceRelay, null, default).WaitAsync(TimeSpan.FromSeconds(15)));
+        Assert.Equal("Një sesion tjetër është aktiv në këtë kompjuter.", busy.Message);
         Assert.Equal(tech.User!.Id, asked!.TechnicianId);
         var name = Guid.NewGuid() + ".txt";
         var file = Path.Combine(Support.Temp(), name);

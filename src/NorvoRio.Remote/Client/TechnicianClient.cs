@@ -222,12 +222,12 @@ public sealed class TechnicianClient : IAsyncDisposable
             .Build();
         _hub.On<SessionOffer>("SessionOffer", o =>
         {
-            if (_pending.TryGetValue(o.SessionId, out var tcs)) tcs.TrySetResult(o);
+            _pending.GetOrAdd(o.SessionId, _ => new TaskCompletionSource<SessionOffer>(TaskCreationOptions.RunContinuationsAsynchronously)).TrySetResult(o);
         });
         _hub.On<SessionFailed>("SessionFailed", f =>
         {
-            if (_pending.TryGetValue(f.SessionId, out var tcs))
-                tcs.TrySetException(new ViewerAuthException(f.Reason));
+            _pending.GetOrAdd(f.SessionId, _ => new TaskCompletionSource<SessionOffer>(TaskCreationOptions.RunContinuationsAsynchronously))
+                .TrySetException(new ViewerAuthException(f.Reason));
         });
         await _hub.StartAsync();
     }
