@@ -39,6 +39,7 @@ public class AgentTests
         string? revoked = null;
         agent.Revoked += r => revoked = r;
         var open = await tech.ConnectAsync(agent.DeviceId!, null, false, null, default);
+        await Support.Until(() => agent.ActiveSession != null);
         await tech.SendJsonAsync(HttpMethod.Post, $"/api/devices/{agent.DeviceId}/revoke", null);
         await open.Connection.Completion.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.NotNull(revoked);
