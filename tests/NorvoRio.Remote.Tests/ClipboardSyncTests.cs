@@ -112,6 +112,11 @@ public sealed class ClipboardSyncTests : IAsyncDisposable
         Assert.Equal(4, data.Type);
         Assert.Equal(File.ReadAllBytes(file), data.Data[14..]);
         Assert.Equal((5, size), (end.Type, BinaryPrimitives.ReadInt64LittleEndian(end.Data.AsSpan(6))));
+        var many = Directory.CreateDirectory(Path.Combine(Support.Temp(), "shumë")).FullName;
+        for (int i = 0; i < 5010; i++) File.Create(Path.Combine(many, $"{i}.txt")).Dispose();
+        Put("files.txt", many + "\n");
+        await Support.Until(() => _got.Count == 4);
+        Assert.Equal(5001, JsonDocument.Parse(_got.Last().Data).RootElement.GetProperty("Files").GetArrayLength()); // kufiri i hyrjeve
     }
 
     public async ValueTask DisposeAsync()

@@ -89,6 +89,7 @@ public sealed class ClipboardSync : IDisposable
                                 list.Add(new FileEntry(Path.GetRelativePath(baseDir, e), sz, dir));
                                 abs.Add(e);
                                 total += sz;
+                                if (list.Count > 5000) break;
                             }
                         }
                         else if (File.Exists(path))
