@@ -9,7 +9,7 @@ using NorvoRio.Remote.Core.Transport;
 
 namespace NorvoRio.Remote.Client.Clipboard;
 
-/// <summary>PDR-37: sinkron i clipboard-it mbi kanalin e clipboard-it (5). Protokolli:
+/// <summary>Sinkron i clipboard-it mbi kanalin e clipboard-it (5). Protokolli:
 /// <c>Offer</c> (lloji dhe hash-i) → <c>Chunk</c> (u32)seq,(u32)offset,(u8)last,bytes.
 /// Eco-guard: ajo qe vendoset nga rrjeti s'ripublikohet.</summary>
 public sealed class ClipboardSync : IDisposable
@@ -108,7 +108,7 @@ public sealed class ClipboardSync : IDisposable
                         SHA256.HashData(Encoding.UTF8.GetBytes(string.Join("|", f.Paths))));
                     if (hash == _lastApplied || hash == _lastSent) return;
                     uint fseq = ++_seq;
-                    _offeredFiles = (fseq, abs.ToArray());   // fillon furnizimin (PDR-39)
+                    _offeredFiles = (fseq, abs.ToArray());   // fillon furnizimin
                     _lastSent = hash;
                     Send(T.Offer, JsonSerializer.SerializeToUtf8Bytes(
                         new Offer(fseq, "files", hash, 0, list.ToArray())));
