@@ -18,7 +18,7 @@ public sealed class ClipboardSync : IDisposable
     public const int MaxImageBytes = 32 * 1024 * 1024;
     public const long MaxFilesBytes = 4L * 1024 * 1024 * 1024;
     private const int ChunkSize = 60 * 1024;
-    private enum T : byte { Offer = 1, Chunk = 2, FileRead = 3, FileData = 4, FileEnd = 5, Cancel = 6 }
+    private enum MessageType : byte { Offer = 1, Chunk = 2, FileRead = 3, FileData = 4, FileEnd = 5, Cancel = 6 }
     private sealed record Offer(uint Seq, string Kind, string Hash, int Length, FileEntry[]? Files);
     public sealed record FileEntry(string Name, long Size, bool Directory);
     private sealed record FileRead(uint Seq, int Index, long Offset, int Length);
@@ -110,7 +110,7 @@ public sealed class ClipboardSync : IDisposable
                     uint fseq = ++_seq;
                     _offeredFiles = (fseq, abs.ToArray());   // fillon furnizimin
                     _lastSent = hash;
-                    Send(T.Offer, JsonSerializer.SerializeToUtf8Bytes(
+                    Send(MessageType.Offer, JsonSerializer.SerializeToUtf8Bytes(
                         new Offer(fseq, "files", hash, 0, list.ToArray())));
                     break;
                 }
@@ -125,7 +125,7 @@ public sealed class ClipboardSync : IDisposable
         if (hash == _lastApplied || hash == _lastSent) return;
         _lastSent = hash;
         var seq = ++_seq;
-        Send(T.Offer, JsonSerializer.SerializeToUtf8Bytes(
+        Send(MessageType.Offer, JsonSerializer.SerializeToUtf8Bytes(
             new Offer(seq, kind, hash, data.Length, null)));
         _ = Task.Run(async () =>
         {
@@ -138,14 +138,14 @@ public sealed class ClipboardSync : IDisposable
                 BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(4), (uint)off);
                 buf[8] = off + n >= data.Length ? (byte)1 : (byte)0;
                 data.AsSpan(off, n).CopyTo(buf.AsSpan(9));
-                try { await _mux.SendAsync(Channel.Clipboard, (byte)T.Chunk, buf.AsSpan(0, 9 + n), SendPriority.Realtime); }
+                try { await _mux.SendAsync(Channel.Clipboard, (byte)MessageType.Chunk, buf.AsSpan(0, 9 + n), SendPriority.Realtime); }
                 catch { break; }
                 if (n == 0) break;
             }
         });
     }
 
-    private void Send(T type, ReadOnlySpan<byte> payload)
+    private void Send(MessageType type, ReadOnlySpan<byte> payload)
     {
         try { _ = _mux.SendAsync(Channel.Clipboard, (byte)type, payload, SendPriority.Realtime); } catch { } // para copave të saj
     }
@@ -153,9 +153,9 @@ public sealed class ClipboardSync : IDisposable
     public async ValueTask OnMessageAsync(byte type, ReadOnlyMemory<byte> data)
     {
         if (_disposed) return;
-        switch ((T)type)
+        switch ((MessageType)type)
         {
-            case T.Offer:
+            case MessageType.Offer:
             {
                 if (!CanReceive) return;
                 var o = JsonSerializer.Deserialize<Offer>(data.Span);
@@ -166,7 +166,7 @@ public sealed class ClipboardSync : IDisposable
                     _lastApplied = o.Hash;
                     var vfs = new VirtualFiles(o.Seq, o.Files!,
                         ReadRemoteAsync,
-                        (seq, reason) => Send(T.Cancel, JsonSerializer.SerializeToUtf8Bytes(new { seq, reason })));
+                        (seq, reason) => Send(MessageType.Cancel, JsonSerializer.SerializeToUtf8Bytes(new { seq, reason })));
                     _clip.SetVirtualFiles(vfs);
                     _notice?.Invoke(
                         $"{o.Files.Count(f => !f.Directory)} fajlla në clipboard. Bëj Paste ku t'i duash — transferimi nis atëherë.");
@@ -176,7 +176,7 @@ public sealed class ClipboardSync : IDisposable
                 _incoming = o; _incomingData = new MemoryStream(o.Length);
                 break;
             }
-            case T.Chunk:
+            case MessageType.Chunk:
             {
                 if (_incoming is null || _incomingData is null || data.Length < 9) return;
                 var s = data.Span;
@@ -196,7 +196,7 @@ public sealed class ClipboardSync : IDisposable
                 }
                 break;
             }
-            case T.FileRead:
+            case MessageType.FileRead:
             {
                 var r = JsonSerializer.Deserialize<FileRead>(data.Span);
                 if (r is null || _offeredFiles is not { } of || of.seq != r.Seq || r.Index < 0
@@ -204,7 +204,7 @@ public sealed class ClipboardSync : IDisposable
                 await ServeReadAsync(r, of.paths[r.Index]);
                 break;
             }
-            case T.FileData:
+            case MessageType.FileData:
             {
                 // payload: seq(u32) | index(u16) | offset(i64) | bajtet.
                 var s = data.Span;
@@ -215,7 +215,7 @@ public sealed class ClipboardSync : IDisposable
                 if (_reads.TryRemove(key, out var waiter)) waiter.TrySetResult(s[14..].ToArray());
                 break;
             }
-            case T.FileEnd:
+            case MessageType.FileEnd:
             {
                 // Fundi i fajllit ose gabim leximi: pritësi merr null.
                 var s = data.Span;
@@ -226,7 +226,7 @@ public sealed class ClipboardSync : IDisposable
                 if (_reads.TryRemove(key, out var waiter)) waiter.TrySetResult(null);
                 break;
             }
-            case T.Cancel:
+            case MessageType.Cancel:
                 _notice?.Invoke("Transferimi i fajllave nga clipboard-i u anulua.");
                 break;
         }
@@ -247,10 +247,10 @@ public sealed class ClipboardSync : IDisposable
             var buf = new byte[14 + Math.Min(r.Length, ChunkSize)];
             head.CopyTo(buf, 0);
             int n = await fs.ReadAsync(buf.AsMemory(14, buf.Length - 14));
-            if (n == 0) { await _mux.SendAsync(Channel.Clipboard, (byte)T.FileEnd, head, SendPriority.Realtime); return; }
-            await _mux.SendAsync(Channel.Clipboard, (byte)T.FileData, buf.AsSpan(0, 14 + n), SendPriority.Realtime);
+            if (n == 0) { await _mux.SendAsync(Channel.Clipboard, (byte)MessageType.FileEnd, head, SendPriority.Realtime); return; }
+            await _mux.SendAsync(Channel.Clipboard, (byte)MessageType.FileData, buf.AsSpan(0, 14 + n), SendPriority.Realtime);
         }
-        catch { try { await _mux.SendAsync(Channel.Clipboard, (byte)T.FileEnd, head, SendPriority.Realtime); } catch { } }
+        catch { try { await _mux.SendAsync(Channel.Clipboard, (byte)MessageType.FileEnd, head, SendPriority.Realtime); } catch { } }
     }
 
     /// <summary>Kërkon nga pala një copë fajlli (<c>FileRead</c>) dhe pret deri në 30 sekonda.
@@ -261,7 +261,7 @@ public sealed class ClipboardSync : IDisposable
         if (_disposed || !_allowed()) { return null; }
         var tcs = new TaskCompletionSource<byte[]?>(TaskCreationOptions.RunContinuationsAsynchronously);
         _reads[key] = tcs;
-        await _mux.SendAsync(Channel.Clipboard, (byte)T.FileRead,
+        await _mux.SendAsync(Channel.Clipboard, (byte)MessageType.FileRead,
             JsonSerializer.SerializeToUtf8Bytes(new FileRead(seq, index, offset, Math.Min(length, ChunkSize))),
             SendPriority.Normal, ct);
         var ct2 = ct.Register(() => tcs.TrySetCanceled());

@@ -15,7 +15,7 @@ public sealed class FileTransfers : IDisposable
     private const int ChunkSize = 61_440;
     private const long Window = 4L * 1024 * 1024;
 
-    private enum T : byte { Start = 1, Chunk = 2, Ack = 3, Cancel = 4, Done = 5 }
+    private enum MessageType : byte { Start = 1, Chunk = 2, Ack = 3, Cancel = 4, Done = 5 }
 
     private record StartMsg(uint Id, string Name, long Size);
     private record CancelMsg(uint Id, string Reason);
@@ -92,7 +92,7 @@ public sealed class FileTransfers : IDisposable
     {
         try
         {
-            await _mux.SendAsync(Channel.Files, (byte)T.Start,
+            await _mux.SendAsync(Channel.Files, (byte)MessageType.Start,
                 System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new StartMsg(o.Id, o.Name, o.Size)),
                 SendPriority.Control, o.Cts.Token);
 
@@ -110,7 +110,7 @@ public sealed class FileTransfers : IDisposable
                 if (n == 0) break;
                 BinaryPrimitives.WriteUInt32LittleEndian(buf, o.Id);
                 BinaryPrimitives.WriteInt64LittleEndian(buf.AsSpan(4), o.Sent);
-                await _mux.SendAsync(Channel.Files, (byte)T.Chunk, buf.AsSpan(0, 12 + n), SendPriority.PerStream, o.Cts.Token);
+                await _mux.SendAsync(Channel.Files, (byte)MessageType.Chunk, buf.AsSpan(0, 12 + n), SendPriority.PerStream, o.Cts.Token);
                 o.Sent += n;
 
                 if (Environment.TickCount64 - lastReport > 250)
@@ -122,7 +122,7 @@ public sealed class FileTransfers : IDisposable
 
             var hdr = new byte[4];
             BinaryPrimitives.WriteUInt32LittleEndian(hdr, o.Id);
-            await _mux.SendAsync(Channel.Files, (byte)T.Done, hdr, SendPriority.PerStream, o.Cts.Token);
+            await _mux.SendAsync(Channel.Files, (byte)MessageType.Done, hdr, SendPriority.PerStream, o.Cts.Token);
             while (Interlocked.Read(in o.Acked) < o.Size)
                 await o.AckSignal.WaitAsync(o.Cts.Token);
             Report(o, "done");
@@ -148,16 +148,16 @@ public sealed class FileTransfers : IDisposable
 
     private void SendCancel(uint id, string reason)
     {
-        try { _ = _mux.SendAsync(Channel.Files, (byte)T.Cancel, System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new CancelMsg(id, reason)), SendPriority.Control, default); }
+        try { _ = _mux.SendAsync(Channel.Files, (byte)MessageType.Cancel, System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new CancelMsg(id, reason)), SendPriority.Control, default); }
         catch { }
     }
 
     public async ValueTask OnMessageAsync(byte type, ReadOnlyMemory<byte> data)
     {
         if (_disposed) return;
-        switch ((T)type)
+        switch ((MessageType)type)
         {
-            case T.Start:
+            case MessageType.Start:
             {
                 var m = System.Text.Json.JsonSerializer.Deserialize<StartMsg>(data.Span);
                 if (m is null) break;
@@ -175,7 +175,7 @@ public sealed class FileTransfers : IDisposable
                 _progress(new TransferInfo(m.Id.ToString(), inc.Name, m.Size, 0, "down", "active"));
                 break;
             }
-            case T.Chunk:
+            case MessageType.Chunk:
             {
                 if (data.Length < 12) break;
                 var id = BinaryPrimitives.ReadUInt32LittleEndian(data.Span);
@@ -193,12 +193,12 @@ public sealed class FileTransfers : IDisposable
                 var ack = new byte[12];
                 BinaryPrimitives.WriteUInt32LittleEndian(ack, id);
                 BinaryPrimitives.WriteInt64LittleEndian(ack.AsSpan(4), inc.Received);
-                _mux.TrySend(Channel.Files, (byte)T.Ack, ack);
+                _mux.TrySend(Channel.Files, (byte)MessageType.Ack, ack);
                 if ((inc.Received & 0x3FFFFF) < ChunkSize) // çdo 4 MB
                     _progress(new TransferInfo(id.ToString(), inc.Name, inc.Size, inc.Received, "down", "active"));
                 break;
             }
-            case T.Ack:
+            case MessageType.Ack:
             {
                 if (data.Length < 12) break;
                 var id = BinaryPrimitives.ReadUInt32LittleEndian(data.Span);
@@ -209,7 +209,7 @@ public sealed class FileTransfers : IDisposable
                 }
                 break;
             }
-            case T.Done:
+            case MessageType.Done:
             {
                 if (data.Length < 4) break;
                 var id = BinaryPrimitives.ReadUInt32LittleEndian(data.Span);
@@ -224,7 +224,7 @@ public sealed class FileTransfers : IDisposable
                     Abort(inc, "error");
                 break;
             }
-            case T.Cancel:
+            case MessageType.Cancel:
             {
                 var m = System.Text.Json.JsonSerializer.Deserialize<CancelMsg>(data.Span);
                 if (m is null) break;
