@@ -72,9 +72,9 @@ public sealed class Identity
         => _data.DeviceId is not null && _data.ServerUrl == serverUrl;
 
     /// <summary>The server session-ticket verifier key, imported from the stored PEM.</summary>
-    public System.Security.Cryptography.ECDsa ServerTicketKey()
+    public ECDsa ServerTicketKey()
     {
-        var key = System.Security.Cryptography.ECDsa.Create();
+        var key = ECDsa.Create();
         key.ImportFromPem(_data.ServerTicketKeyPem ?? throw new InvalidOperationException("Pajisja s'është regjistruar."));
         return key;
     }
@@ -83,7 +83,7 @@ public sealed class Identity
     public byte[] Sign(string message)
     {
         using var key = Certificate.GetECDsaPrivateKey()!;
-        return key.SignData(System.Text.Encoding.ASCII.GetBytes(message), System.Security.Cryptography.HashAlgorithmName.SHA256);
+        return key.SignData(System.Text.Encoding.ASCII.GetBytes(message), HashAlgorithmName.SHA256);
     }
 
     void Save()

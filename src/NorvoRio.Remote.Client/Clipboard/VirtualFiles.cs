@@ -25,7 +25,7 @@ public sealed class VirtualFiles : IDataObject, VirtualFiles.IDataObjectAsyncCap
     private readonly ReadChunk _read;
     private readonly Action<uint, string> _cancel;
 
-    private readonly System.Threading.CancellationTokenSource _abort = new();
+    private readonly CancellationTokenSource _abort = new();
     private bool _asyncMode = true;
     private bool _inOperation;
 
@@ -250,7 +250,7 @@ public sealed class VirtualFiles : IDataObject, VirtualFiles.IDataObjectAsyncCap
         private const int Window = 16;     // broj blokova koji se traže unaprijed
 
         private long _pos;
-        private readonly System.Collections.Concurrent.ConcurrentDictionary<long, System.Threading.Tasks.Task<byte[]>> _ahead;
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<long, Task<byte[]>> _ahead;
         private byte[]? _cur;
         private long _curOffset;
 
