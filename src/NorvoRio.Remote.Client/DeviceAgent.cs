@@ -242,7 +242,7 @@ public sealed partial class DeviceAgent : IAsyncDisposable
                 try
                 {
                     stream = await open(acceptCts.Token);
-                    return (await HostSession.AcceptAsync(stream, opts!, acceptCts.Token), name);
+                    return (await HostSession.AcceptAsync(stream, opts, acceptCts.Token), name);
                 }
                 catch (Exception ex)
                 {
@@ -259,9 +259,7 @@ public sealed partial class DeviceAgent : IAsyncDisposable
                 {
                     var done = await Task.WhenAny(attempts);
                     attempts.Remove(done);
-                    var result = await done;
-                    session = result.Item1;
-                    transport = result.Item2;
+                    (session, transport) = await done;
                 }
             }
 

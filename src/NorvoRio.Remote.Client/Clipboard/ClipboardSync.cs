@@ -164,7 +164,7 @@ public sealed class ClipboardSync : IDisposable
                 {
                     if (o.Files is null || o.Files.Length == 0) return;
                     _lastApplied = o.Hash;
-                    var vfs = new VirtualFiles(o.Seq, o.Files!,
+                    var vfs = new VirtualFiles(o.Seq, o.Files,
                         ReadRemoteAsync,
                         (seq, reason) => Send(MessageType.Cancel, JsonSerializer.SerializeToUtf8Bytes(new { seq, reason })));
                     _clip.SetVirtualFiles(vfs);
@@ -264,7 +264,7 @@ public sealed class ClipboardSync : IDisposable
         await _mux.SendAsync(Channel.Clipboard, (byte)MessageType.FileRead,
             JsonSerializer.SerializeToUtf8Bytes(new FileRead(seq, index, offset, Math.Min(length, ChunkSize))),
             SendPriority.Normal, ct);
-        var ct2 = ct.Register(() => tcs.TrySetCanceled());
+        var cancelRegistration = ct.Register(() => tcs.TrySetCanceled());
         try
         {
             var done = await Task.WhenAny(tcs.Task, Task.Delay(TimeSpan.FromSeconds(30), ct));
@@ -272,7 +272,7 @@ public sealed class ClipboardSync : IDisposable
             if (done != tcs.Task) throw new IOException("Kompjuteri tjetër nuk u përgjigj për fajllin.");
             return await tcs.Task;
         }
-        finally { ct2.Dispose(); }
+        finally { cancelRegistration.Dispose(); }
     }
 
     public void Dispose()
